@@ -17,7 +17,7 @@ public sealed record ApiResult<T>(
     public static ApiResult<T> Ok(T value, System.Net.HttpStatusCode? statusCode)
         => new(true, value, null, false, statusCode);
 
-    public static ApiResult<T> Fail(string error, bool retryable, System.Net.HttpStatusCode? statusCode)
+    public static ApiResult<T> Fail(string error, bool retryable, System.Net.HttpStatusCode? statusCode = null)
         => new(false, default, error, retryable, statusCode);
 }
 

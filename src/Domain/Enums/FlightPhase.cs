@@ -1,0 +1,9 @@
+namespace MsfsMissionTracker.App.Domain.Enums;
+
+public enum FlightPhase
+{
+    Preflight,
+    InFlight,
+    Landed,
+    Arrived
+}
