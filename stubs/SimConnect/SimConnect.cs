@@ -87,8 +87,7 @@ public sealed class SimConnect : IDisposable
     }
 
     /// <summary>
-    /// Raises at most one message besides the first open: the next sample once a period has passed
-    /// since the last, or the quit after the last sample. Handlers may dispose this instance.
+    /// After the open, at most one sample a period, then the quit. Handlers may dispose this.
     /// </summary>
     public void ReceiveMessage()
     {
@@ -121,10 +120,7 @@ public sealed class SimConnect : IDisposable
         _rows.Clear();
     }
 
-    /// <summary>
-    /// Fills the registered struct's fields in the order of the AddToDataDefinition calls, each
-    /// from the feed column of that datum's name.
-    /// </summary>
+    // Field i of the registered struct takes the column of the i-th datum name.
     private object ToStruct(string[] row)
     {
         var type = _structType ?? throw new COMException("No struct registered for the data definition.");

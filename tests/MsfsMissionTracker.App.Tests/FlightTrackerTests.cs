@@ -10,6 +10,18 @@ public sealed class FlightTrackerTests
     private static readonly MissionLeg Leg = SimulatorProviderTests.FrankfurtLeg;
 
     [Fact]
+    public void CanSubmit_needs_every_required_check_but_not_InFlight()
+    {
+        var proven = new ValidationChecklist
+        {
+            CorrectDepartureAirport = true, TakeoffDetected = true, LandingDetected = true, CorrectArrivalAirport = true, TrackRecorded = true, MinimumDistanceMet = true
+        };
+
+        Assert.True(proven.CanSubmit);
+        Assert.False((proven with { LandingDetected = false }).CanSubmit);
+    }
+
+    [Fact]
     public async Task The_mocks_flight_of_the_leg_arrives_and_can_be_submitted()
     {
         var tracker = Track(await SimulatorProviderTests.FlyMockAsync(Leg));
