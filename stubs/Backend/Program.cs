@@ -38,6 +38,9 @@ app.Use(async (context, next) =>
 });
 
 Guid UserId(HttpContext context) => (Guid)tokens[context.Request.Headers.Authorization.ToString()[7..]]["id"]!;
+JsonNode? NextLeg(JsonNode mission, int afterSequence) => mission["legs"]!.AsArray()
+    .Where(leg => (int)leg!["sequenceNumber"]! > afterSequence)
+    .MinBy(leg => (int)leg!["sequenceNumber"]!);
 IResult? OpenSessionOf(HttpContext context, Guid id, out Session session)
 {
     session = sessions.GetValueOrDefault(id)!;
@@ -74,7 +77,7 @@ app.MapPost("/pilot/missions/{missionId:guid}/enroll", (Guid missionId, HttpCont
         return Results.Conflict();
     }
 
-    var enrollment = new Enrollment(Guid.NewGuid(), UserId(context), mission) { CurrentLeg = mission["legs"]!.AsArray().MinBy(leg => (int)leg!["sequenceNumber"]!) };
+    var enrollment = new Enrollment(Guid.NewGuid(), UserId(context), mission) { CurrentLeg = NextLeg(mission, int.MinValue) };
     enrollments.Add(enrollment);
     return Results.Ok(enrollment.ToJson());
 });
@@ -115,9 +118,7 @@ app.MapPost("/tracker/flight-sessions/{id:guid}/finish", (Guid id, JsonElement s
     if (session.Status == "Accepted")
     {
         var enrollment = session.Enrollment;
-        enrollment.CurrentLeg = enrollment.Mission["legs"]!.AsArray()
-            .Where(leg => (int)leg!["sequenceNumber"]! > (int)enrollment.CurrentLeg!["sequenceNumber"]!)
-            .MinBy(leg => (int)leg!["sequenceNumber"]!);
+        enrollment.CurrentLeg = NextLeg(enrollment.Mission, (int)enrollment.CurrentLeg!["sequenceNumber"]!);
         enrollment.Status = enrollment.CurrentLeg is null ? "Completed" : "Active";
     }
 
