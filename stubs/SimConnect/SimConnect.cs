@@ -31,7 +31,7 @@ public class SIMCONNECT_RECV
 
 public sealed class SIMCONNECT_RECV_OPEN : SIMCONNECT_RECV
 {
-    public string szApplicationName = "";
+    public uint dwApplicationVersionMajor, dwApplicationVersionMinor, dwApplicationBuildMajor, dwApplicationBuildMinor;
 }
 
 public sealed class SIMCONNECT_RECV_SIMOBJECT_DATA : SIMCONNECT_RECV
@@ -94,7 +94,7 @@ public sealed class SimConnect : IDisposable
         if (!_opened)
         {
             _opened = true;
-            OnRecvOpen?.Invoke(this, new SIMCONNECT_RECV_OPEN { szApplicationName = "SimConnect stand-in" });
+            OnRecvOpen?.Invoke(this, new SIMCONNECT_RECV_OPEN());
         }
 
         if (_requestId is not { } requestId || _quit || DateTime.UtcNow - _lastSentUtc < Period)

@@ -24,6 +24,7 @@ public sealed class SimulatorProviderTests
         await Assert.ThrowsAsync<InvalidOperationException>(() => provider.ConnectAsync(timeout.Token));
         provider.ConfigureWindow(1, 0x0402);
         await provider.ConnectAsync(timeout.Token);
+        await provider.ConnectAsync(timeout.Token);
         using var pump = new Timer(_ => provider.ProcessWindowMessage(0x0402), null, 0, 100);
         var points = new List<TelemetryPoint>();
         await foreach (var point in provider.ReadTelemetryAsync(FrankfurtLeg, timeout.Token))

@@ -36,8 +36,13 @@ public sealed class Msfs2024SimConnectProvider : IFlightSimulatorProvider, IWin3
             throw new InvalidOperationException("SimConnect requires the WPF window handle before connecting.");
         }
 
-        // The instance is created only once and reused on later calls.
-        _simConnect ??= new Microsoft.FlightSimulator.SimConnect.SimConnect(
+        // A live connection is reused as it stands; a new one is opened only after a quit.
+        if (_simConnect != null)
+        {
+            return Task.CompletedTask;
+        }
+
+        _simConnect = new Microsoft.FlightSimulator.SimConnect.SimConnect(
             "MSFS Mission Tracker",
             _windowHandle,
             (uint)_simConnectMessageId,
@@ -46,7 +51,7 @@ public sealed class Msfs2024SimConnectProvider : IFlightSimulatorProvider, IWin3
         ConfigureDataDefinitions(_simConnect);
         _simConnect.OnRecvOpen += (_, data) =>
         {
-            _simulatorVersion = data.szApplicationName;
+            _simulatorVersion = $"{data.dwApplicationVersionMajor}.{data.dwApplicationVersionMinor}.{data.dwApplicationBuildMajor}.{data.dwApplicationBuildMinor}";
         };
         // After the simulator quits, new reads throw until ConnectAsync runs again. A loop already
         // reading keeps polling the queue.
